@@ -131,6 +131,12 @@ namespace NorveRo
 			// set to that block. The memory lives until Dispose.
 			functionMemory = Marshal.AllocHGlobal(ASMCode.Length);
 			Marshal.Copy(ASMCode, 0, functionMemory, ASMCode.Length);
+			if(methodPtrInfo == null)
+			{
+				// Without that field (Mono), the stand-in of stubs/ calls the code as the .NET Framework does.
+				functionDelegate = DelegateCall.Bind(functionMemory, ASMCode.Length, paramNumber, functionDelegate.GetType());
+				return;
+			}
 			methodPtrInfo.SetValue(functionDelegate,functionMemory);
 		}
 
