@@ -22,7 +22,7 @@ namespace NorveRo
                 base.X = value;
                 // The click area keeps its own copy of the bounds and must be refreshed after
                 // every move, or hits are tested against the old position.
-                this.clickArea.Area = this.area;
+                this.clickArea.Area = this.Area;
             }
         }
 
@@ -35,7 +35,7 @@ namespace NorveRo
             set
             {
                 base.Y = value;
-                this.clickArea.Area = this.area;
+                this.clickArea.Area = this.Area;
             }
         }
 
@@ -59,7 +59,7 @@ namespace NorveRo
         {
             // The click area reports every event on the target control, so points outside this
             // image are discarded first.
-            if (!this.area.Contains(e.X, e.Y))
+            if (!this.Area.Contains(e.X, e.Y))
                 return;
 
             if (this.MouseMove == null)
@@ -100,7 +100,7 @@ namespace NorveRo
 
         void clickArea_Click(object sender, MouseEventArgs e)
         {
-            if (!this.area.Contains(e.X, e.Y))
+            if (!this.Area.Contains(e.X, e.Y))
                 return;
 
             if (this.Click == null)

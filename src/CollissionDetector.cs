@@ -186,8 +186,10 @@ namespace NorveRo
 			{
 				return false;
 			}
-			// Unlike the other overloads, this one has no early true when neither object uses a
-			// key colour, so this pair always reaches the pixel test.
+			if(!obj1.useKeyColor && !obj2.useKeyColor)
+			{
+				return true;
+			}
 			if(obj1.x > (obj2.x + obj2.spriteWidth) || obj1.y > (obj2.y + obj2.spriteHeight))
 			{
 				return false;

@@ -486,7 +486,7 @@ namespace NorveRo
         Rectangle rectangleToMoveAux=clippedRec;
         if(destX<0)
         {
-          rectangleToMoveAux.X=rectangleToMove.X+(clippedRec.Width-rectangleToMove.Width);
+          rectangleToMoveAux.X=rectangleToMove.X+(clippedRec.X-destX);
         }
         else
         {
@@ -494,7 +494,7 @@ namespace NorveRo
         }
         if(destY<0)
         {
-          rectangleToMoveAux.Y=rectangleToMove.Y+(clippedRec.Height-rectangleToMove.Height);
+          rectangleToMoveAux.Y=rectangleToMove.Y+(clippedRec.Y-destY);
         }
         else
         {
@@ -504,7 +504,7 @@ namespace NorveRo
         Rectangle clippedRecAux=rectangleToMoveAux;
         if(destX<0)
         {
-          clippedRecAux.X=clippedRec.X-(rectangleToMoveAux.X-rectangleToMove.X)+(clippedRec.Width-rectangleToMove.Width);
+          clippedRecAux.X=clippedRec.X-(rectangleToMoveAux.X-rectangleToMove.X)+(clippedRec.X-destX);
         }
         else
         {
@@ -512,7 +512,7 @@ namespace NorveRo
         }
         if(destY<0)
         {
-          clippedRecAux.Y=clippedRec.Y-(rectangleToMoveAux.Y-rectangleToMove.Y)+(clippedRec.Height-rectangleToMove.Height);
+          clippedRecAux.Y=clippedRec.Y-(rectangleToMoveAux.Y-rectangleToMove.Y)+(clippedRec.Y-destY);
         }
         else
         {
@@ -685,7 +685,7 @@ namespace NorveRo
         Rectangle rectangleToMoveAux=clippedRec;
         if(destX<0)
         {
-          rectangleToMoveAux.X=rectangleToMove.X+(clippedRec.Width-rectangleToMove.Width);
+          rectangleToMoveAux.X=rectangleToMove.X+(clippedRec.X-destX);
         }
         else
         {
@@ -693,7 +693,7 @@ namespace NorveRo
         }
         if(destY<0)
         {
-          rectangleToMoveAux.Y=rectangleToMove.Y+(clippedRec.Height-rectangleToMove.Height);
+          rectangleToMoveAux.Y=rectangleToMove.Y+(clippedRec.Y-destY);
         }
         else
         {
@@ -703,7 +703,7 @@ namespace NorveRo
         Rectangle clippedRecAux=rectangleToMoveAux;
         if(destX<0)
         {
-          clippedRecAux.X=clippedRec.X-(rectangleToMoveAux.X-rectangleToMove.X)+(clippedRec.Width-rectangleToMove.Width);
+          clippedRecAux.X=clippedRec.X-(rectangleToMoveAux.X-rectangleToMove.X)+(clippedRec.X-destX);
         }
         else
         {
@@ -711,7 +711,7 @@ namespace NorveRo
         }
         if(destY<0)
         {
-          clippedRecAux.Y=clippedRec.Y-(rectangleToMoveAux.Y-rectangleToMove.Y)+(clippedRec.Height-rectangleToMove.Height);
+          clippedRecAux.Y=clippedRec.Y-(rectangleToMoveAux.Y-rectangleToMove.Y)+(clippedRec.Y-destY);
         }
         else
         {

@@ -332,6 +332,7 @@ namespace NorveRo
 			// This constructor takes existing pixel data and leaves internalImage null, so
 			// CreateGraphics returns null and Dispose does not unlock this data.
 			internalImageData = sourceData;
+			arrayMember = true;
 			graphicsLocked = false;
 			useKeyColor = UseKeyColor;
 			keyColor = KeyColor.ToArgb();
