@@ -15,7 +15,7 @@ namespace NorveRo.Tests
         class TargetForm : Form
         {
             public void Up(int x, int y) { OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
-            public void Move(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); }
+            public void Over(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); }
             public void KeyDownUp(Keys key, bool down)
             {
                 if (down)
@@ -42,12 +42,12 @@ namespace NorveRo.Tests
                 image.MouseMove += (sender, e, locked) => seen.Add("move " + e.X + "," + e.Y);
                 form.Up(12, 12);
                 form.Up(17, 12);
-                form.Move(14, 19);
+                form.Over(14, 19);
                 image.X = 30;
                 image.Y = 0;
                 form.Up(12, 12);
                 form.Up(31, 1);
-                form.Move(34, 9);
+                form.Over(34, 9);
                 image.Visible = false;
                 form.Up(31, 1);
                 Assert.Equal(new[] { "click 12,12", "move 14,19", "click 31,1", "move 34,9" }, seen);
@@ -68,11 +68,11 @@ namespace NorveRo.Tests
                 form.Up(12, 2);
                 sprite.X = 10;
                 form.Up(2, 2);
-                form.Move(12, 2);
+                form.Over(12, 2);
                 sprite.CurrentFrame = 1;
                 form.Up(12, 2);
                 sprite.Visible = false;
-                form.Move(12, 2);
+                form.Over(12, 2);
                 Assert.Equal(new[] { "click 2", "move 12" }, seen);
             }
         }
