@@ -10,7 +10,7 @@ here=$PWD
 rt=$here/.runtime
 
 setup() {
-  local packages="mono-runtime libmono-system-drawing4.0-cil libmono-system-windows-forms4.0-cil libmono-system-xml-linq4.0-cil mono-devel xvfb xauth gcc-i686-linux-gnu
+  local packages="mono-runtime libmono-system-drawing4.0-cil libmono-system-windows-forms4.0-cil libmono-system-xml-linq4.0-cil mono-devel xvfb xauth gcc-i686-linux-gnu libc6-dev-i386-cross
     libc6:i386 libcairo2:i386 libexif12:i386 libfontconfig1:i386 libgif7:i386 libglib2.0-0:i386 libharfbuzz0b:i386
     libjpeg62-turbo:i386 libpango-1.0-0:i386 libpangocairo-1.0-0:i386 libpng16-16:i386 libtiff6:i386 libx11-6:i386
     libgssapi-krb5-2:i386 zlib1g:i386"
