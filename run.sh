@@ -6,8 +6,7 @@
 # Everything runs in Debian's i386 Mono, under Xvfb when no DISPLAY is set.
 set -euo pipefail
 cd "$(dirname "$0")"
-here=$PWD
-rt=$here/.runtime
+rt=$PWD/.runtime
 
 setup() {
   local packages="mono-runtime libmono-system-drawing4.0-cil libmono-system-windows-forms4.0-cil libmono-system-xml-linq4.0-cil mono-devel xvfb xauth gcc-i686-linux-gnu libc6-dev-i386-cross

@@ -17,26 +17,25 @@
 #define BRIDGE_SIZE 48
 
 static unsigned char *pool;
-static size_t poolUsed, poolSize;
+static size_t poolUsed;
 
 void *NorveRoDelegateBridge(void *code, int size, int paramNumber)
 {
     size_t page = (size_t)sysconf(_SC_PAGESIZE);
     uintptr_t first = (uintptr_t)code & ~(page - 1);
-    unsigned char *b;
+    unsigned char *bridge, *b;
     int i;
     if (mprotect((void *)first, (uintptr_t)code + size - first, PROT_READ | PROT_WRITE | PROT_EXEC) != 0)
         return NULL;
-    if (!pool || poolUsed + BRIDGE_SIZE > poolSize) {
+    if (!pool || poolUsed + BRIDGE_SIZE > page) {
         pool = mmap(NULL, page, PROT_READ | PROT_WRITE | PROT_EXEC, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
         if (pool == MAP_FAILED) {
             pool = NULL;
             return NULL;
         }
         poolUsed = 0;
-        poolSize = page;
     }
-    b = pool + poolUsed;
+    b = bridge = pool + poolUsed;
     poolUsed += BRIDGE_SIZE;
     *b++ = 0x55;                                  /* push ebp */
     *b++ = 0x89; *b++ = 0xE5;                     /* mov ebp, esp */
@@ -55,5 +54,5 @@ void *NorveRoDelegateBridge(void *code, int size, int paramNumber)
     *b++ = 0x5F; *b++ = 0x5E; *b++ = 0x5B;        /* pop edi; pop esi; pop ebx */
     *b++ = 0x5D;                                  /* pop ebp */
     *b++ = 0xC3;                                  /* ret */
-    return pool + poolUsed - BRIDGE_SIZE;
+    return bridge;
 }
