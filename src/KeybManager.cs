@@ -7,7 +7,7 @@ namespace NorveRo
     {
         private Control target;
         /// <summary>
-        /// One slot per key code, 0 to 255, indexed directly by KeyValue.
+        /// One slot per key code, 0 to 255, indexed directly by KeyCode.
         /// </summary>
         private bool[] keyboardStatus = new bool[256];
         /// <summary>
@@ -33,12 +33,12 @@ namespace NorveRo
 
         void target_KeyDown(object sender, KeyEventArgs e)
         {
-            this.keyboardStatus[e.KeyValue] = true;
+            this.keyboardStatus[(int)e.KeyCode] = true;
         }
 
         void target_KeyUp(object sender, KeyEventArgs e)
         {
-            this.keyboardStatus[e.KeyValue] = false;
+            this.keyboardStatus[(int)e.KeyCode] = false;
         }
 
         public bool KeyStatus(Keys Key)

@@ -83,6 +83,15 @@ namespace NorveRo.Tests
             using (TargetForm form = new TargetForm())
             {
                 KeybManager keys = new KeybManager(form);
+                // Shift, then Left with Shift held: the events carry the modifier flags.
+                form.KeyDownUp(Keys.ShiftKey | Keys.Shift, true);
+                form.KeyDownUp(Keys.Left | Keys.Shift, true);
+                Assert.True(keys.KeyStatus(Keys.ShiftKey));
+                Assert.True(keys.KeyStatus(Keys.Left));
+                form.KeyDownUp(Keys.Left | Keys.Shift, false);
+                form.KeyDownUp(Keys.ShiftKey, false);
+                Assert.False(keys.KeyStatus(Keys.ShiftKey));
+                Assert.False(keys.KeyStatus(Keys.Left));
                 form.KeyDownUp(Keys.Left, true);
                 form.KeyDownUp(Keys.Up, true);
                 form.KeyDownUp(Keys.Up, false);
