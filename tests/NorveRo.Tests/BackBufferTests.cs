@@ -182,10 +182,9 @@ namespace NorveRo.Tests
         [Fact]
         public void PresentSendsTheUpdatedRegionOrTheClipRectangleOnce()
         {
-            using (FastBackBuffer32bpp buffer = new FastBackBuffer32bpp(32, 24, Color.Red))
+            using (FastBackBuffer32bpp buffer = RedBuffer())
             using (Bitmap blue = Picture(4, 4, Color.Blue))
             {
-                buffer.ClearBits(buffer.BufferArea);
                 Present(buffer);
                 buffer.BlitImage(blue, 0, 0, 8, 8, 4, 4);
                 Bitmap screen = Present(buffer);
@@ -207,7 +206,7 @@ namespace NorveRo.Tests
         {
             using (Form form = new Form())
             using (Panel panel = new Panel())
-            using (FastBackBuffer32bpp buffer = new FastBackBuffer32bpp(32, 24, Color.Red))
+            using (FastBackBuffer32bpp buffer = RedBuffer())
             using (Bitmap blue = Picture(4, 4, Color.Blue))
             {
                 panel.SetBounds(5, 7, 32, 24);
@@ -216,7 +215,6 @@ namespace NorveRo.Tests
                 form.Show();
                 for (int i = 0; i < 20; i++)
                     Application.DoEvents();
-                buffer.ClearBits(buffer.BufferArea);
                 Assert.True(buffer.BufferToControl(panel));
                 buffer.BlitImage(blue, 0, 0, 20, 8, 4, 4);
                 Assert.True(buffer.BufferToControl(panel, new Rectangle(20, 8, 2, 4)));
@@ -253,10 +251,9 @@ namespace NorveRo.Tests
         [Fact]
         public void BufferGraphicsRefusesBlitsUntilDestroyedAndShowsOnceAdded()
         {
-            using (FastBackBuffer32bpp buffer = new FastBackBuffer32bpp(32, 24, Color.Red, Color.Lime))
+            using (FastBackBuffer32bpp buffer = RedBuffer())
             using (Bitmap blue = Picture(4, 4, Color.Blue))
             {
-                buffer.ClearBits(buffer.BufferArea);
                 Present(buffer);
                 Graphics g = buffer.CreateBufferGraphics();
                 Assert.Same(g, buffer.CreateBufferGraphics());

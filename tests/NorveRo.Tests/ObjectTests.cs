@@ -21,13 +21,6 @@ namespace NorveRo.Tests
             return sheet;
         }
 
-        static FastBackBuffer32bpp RedBuffer()
-        {
-            FastBackBuffer32bpp buffer = new FastBackBuffer32bpp(32, 24, Color.Red);
-            buffer.ClearBits(buffer.BufferArea);
-            return buffer;
-        }
-
         [Fact]
         public void ImageObjectDrawsItsInvalidatedPartAtItsPositionWithoutKeyPixels()
         {

@@ -3,7 +3,7 @@ using NorveRo;
 
 namespace NorveRo.Tests
 {
-    /// <summary>Pictures for the tests, and the buffer presented into a Bitmap to read it back.</summary>
+    /// <summary>Pictures and a buffer for the tests, and the buffer presented into a Bitmap to read it back.</summary>
     static class Pixels
     {
         public static Bitmap Picture(int width, int height, Color fill)
@@ -22,6 +22,14 @@ namespace NorveRo.Tests
             using (Brush brush = new SolidBrush(partColor))
                 g.FillRectangle(brush, part);
             return picture;
+        }
+
+        /// <summary>A 32x24 buffer cleared to its red back colour.</summary>
+        public static FastBackBuffer32bpp RedBuffer()
+        {
+            FastBackBuffer32bpp buffer = new FastBackBuffer32bpp(32, 24, Color.Red);
+            buffer.ClearBits(buffer.BufferArea);
+            return buffer;
         }
 
         /// <summary>Presents the buffer with BufferToGraphics into a white Bitmap of its size.</summary>
