@@ -21,6 +21,9 @@ namespace NorveRo
 		
 		private System.Delegate functionDelegate;
 
+		[DllImport("kernel32.dll")]
+		private static extern bool VirtualProtect(IntPtr lpAddress, UIntPtr dwSize, uint flNewProtect, out uint lpflOldProtect);
+
 		private int fooNull()
 		{
 			return 0;
@@ -127,14 +130,17 @@ namespace NorveRo
 			// depends on the internal layout of the .NET Framework delegate.
 			methodPtrInfo = objType.GetField("_methodPtr",
 			BindingFlags.NonPublic|BindingFlags.Instance);		
-			// The code bytes are copied to unmanaged memory, and the delegate's method pointer is
-			// set to that block. The memory lives until Dispose.
+			// The code bytes are copied to unmanaged memory, marked executable (PAGE_EXECUTE_READWRITE)
+			// for data execution prevention, and the delegate's method pointer is set to that block.
+			// The memory lives until Dispose.
 			functionMemory = Marshal.AllocHGlobal(ASMCode.Length);
 			Marshal.Copy(ASMCode, 0, functionMemory, ASMCode.Length);
+			uint oldProtect;
+			VirtualProtect(functionMemory, (UIntPtr)ASMCode.Length, 0x40, out oldProtect);
 			if(methodPtrInfo == null)
 			{
 				// Without that field (Mono), the stand-in of stubs/ calls the code as the .NET Framework does.
-				functionDelegate = DelegateCall.Bind(functionMemory, ASMCode.Length, paramNumber, functionDelegate.GetType());
+				functionDelegate = DelegateCall.Bind(functionMemory, paramNumber, functionDelegate.GetType());
 				return;
 			}
 			methodPtrInfo.SetValue(functionDelegate,functionMemory);

@@ -168,8 +168,11 @@ namespace NorveRo
 		/// </summary>
 		public void Dispose()
 		{
-			// Parent is set to null afterwards, so a second call to Dispose throws
-			// NullReferenceException.
+			// Parent is set to null afterwards, so a second call to Dispose does nothing.
+			if(parent == null)
+			{
+				return;
+			}
 			parent.MouseUp -= upHandler;
 			parent.MouseMove -= moveHandler;
 			parent = null;

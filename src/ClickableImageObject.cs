@@ -124,7 +124,7 @@ namespace NorveRo
         /// The click area is released before the base object so its handlers are detached from the
         /// target before the image data goes away.
         /// </summary>
-        void IDisposable.Dispose()
+        public override void Dispose()
         {
             if (this.clickArea != null)
             {
@@ -135,7 +135,7 @@ namespace NorveRo
             if (this.pixelTest != null)
                 this.pixelTest.Dispose();
 
-            this.Dispose();
+            base.Dispose();
         }
 
         #endregion

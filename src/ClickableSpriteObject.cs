@@ -173,18 +173,17 @@ namespace NorveRo
 		/// <summary>
 		/// Destruye el objeto ClickableSpriteObject.
 		/// </summary>
-		void IDisposable.Dispose()
+		public override void Dispose()
 		{
-			// This runs only through an IDisposable reference. A direct call to the class's
-			// Dispose reaches ImageObject.Dispose and leaves the mouse handlers attached to the
-			// target.
+			// This overrides ImageObject.Dispose, so every call, through any reference, detaches
+			// the mouse handlers from the target.
 			if(clickArea != null)
 			{
 				clickArea.Dispose();
 				clickArea = null;
 			}
-			// This resolves to ImageObject.Dispose, which releases the bitmap and its locked bits.
-			Dispose();
+			// ImageObject.Dispose releases the bitmap and its locked bits.
+			base.Dispose();
 		}
 	}
 }

@@ -962,10 +962,15 @@ namespace NorveRo
     }
         
     /// <summary>
-    /// Each bitmap is unlocked before it is disposed.
+    /// Each bitmap is unlocked before it is disposed, and an open buffer Graphics is disposed first.
     /// </summary>
     public void Dispose()
     {
+      if(bufferGraphics!=null)
+      {
+        bufferGraphics.Dispose();
+        bufferGraphics=null;
+      }
       if(buffer!=null)
       {
         if(bufferBmpData!=null)

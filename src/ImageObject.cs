@@ -481,11 +481,16 @@ namespace NorveRo
 		/// <summary>
 		/// Función para destruir la imagen y liberar los recursos de asociados.
 		/// </summary>
-		public void Dispose()
+		public virtual void Dispose()
 		{
 			if(arrayMember)
 			{
 				return;
+			}
+			if(internalGraphics != null)
+			{
+				internalGraphics.Dispose();
+				internalGraphics = null;
 			}
 			if(internalImage != null)
 			{

@@ -155,11 +155,16 @@ namespace NorveRo
         #region IDisposable Members
 
         /// <summary>
-        /// The Graphics object from CreateGraphics is not disposed here; call DestroyGraphics first
-        /// so it does not outlive the image.
+        /// An open Graphics object from CreateGraphics is disposed here, so it does not outlive the
+        /// image.
         /// </summary>
         public void Dispose()
         {
+            if (internalGraphics != null)
+            {
+                internalGraphics.Dispose();
+                internalGraphics = null;
+            }
             if (internalImage != null)
             {
                 // Desbloquear los bits de la imagen

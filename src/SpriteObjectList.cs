@@ -170,10 +170,15 @@ namespace NorveRo
         #region IDisposable Members
 
         /// <summary>
-        /// Does not dispose an open Graphics object; call DestroyGraphics first.
+        /// An open Graphics object from CreateGraphics is disposed with the image.
         /// </summary>
         public void Dispose()
         {
+            if (internalGraphics != null)
+            {
+                internalGraphics.Dispose();
+                internalGraphics = null;
+            }
             if (internalImage != null)
             {
                 // Desbloquear los bits de la imagen

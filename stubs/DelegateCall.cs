@@ -9,11 +9,11 @@ namespace NorveRo
 	internal static class DelegateCall
 	{
 		[DllImport("norvero_stubs")]
-		private static extern IntPtr NorveRoDelegateBridge(IntPtr code, int size, int paramNumber);
+		private static extern IntPtr NorveRoDelegateBridge(IntPtr code, int paramNumber);
 
-		internal static Delegate Bind(IntPtr code, int size, int paramNumber, Type delegateType)
+		internal static Delegate Bind(IntPtr code, int paramNumber, Type delegateType)
 		{
-			return Marshal.GetDelegateForFunctionPointer(NorveRoDelegateBridge(code, size, paramNumber), delegateType);
+			return Marshal.GetDelegateForFunctionPointer(NorveRoDelegateBridge(code, paramNumber), delegateType);
 		}
 	}
 }

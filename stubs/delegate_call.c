@@ -1,7 +1,7 @@
 /*
  * Stand-in for the .NET Framework's call through a delegate whose method pointer AsmFunction
- * sets to its copied machine code; Mono has no such pointer. This makes the copied code
- * executable where it lies and puts a small bridge in front of it: Mono calls the bridge with
+ * sets to its copied machine code; Mono has no such pointer. This puts a small bridge in front
+ * of the code (which AsmFunction has made executable): Mono calls the bridge with
  * the C convention (arguments on the stack, right to left, removed by the caller), and the
  * bridge calls the code as the .NET Framework x86 JIT calls a delegate's method: the first
  * argument in EDX, the others pushed left to right, the code removing them with its ret N.
@@ -9,7 +9,6 @@
  * each, stay for the life of the process.
  */
 #define _GNU_SOURCE
-#include <stdint.h>
 #include <string.h>
 #include <sys/mman.h>
 #include <unistd.h>
@@ -19,14 +18,11 @@
 static unsigned char *pool;
 static size_t poolUsed;
 
-void *NorveRoDelegateBridge(void *code, int size, int paramNumber)
+void *NorveRoDelegateBridge(void *code, int paramNumber)
 {
     size_t page = (size_t)sysconf(_SC_PAGESIZE);
-    uintptr_t first = (uintptr_t)code & ~(page - 1);
     unsigned char *bridge, *b;
     int i;
-    if (mprotect((void *)first, (uintptr_t)code + size - first, PROT_READ | PROT_WRITE | PROT_EXEC) != 0)
-        return NULL;
     if (!pool || poolUsed + BRIDGE_SIZE > page) {
         pool = mmap(NULL, page, PROT_READ | PROT_WRITE | PROT_EXEC, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
         if (pool == MAP_FAILED) {

@@ -10,6 +10,9 @@
 #include <stdint.h>
 #include <time.h>
 #include <sched.h>
+#include <stdio.h>
+#include <sys/mman.h>
+#include <unistd.h>
 
 typedef void GpGraphics;
 typedef void GpBitmap;
@@ -52,6 +55,36 @@ void Sleep(uint32_t milliseconds)
         sched_yield();
     else
         nanosleep(&wait, NULL);
+}
+
+/* kernel32: the Windows page protections and their mprotect rights. */
+static const struct { uint32_t windows; int prot; } protections[] = {
+    { 0x01, PROT_NONE }, { 0x02, PROT_READ }, { 0x04, PROT_READ | PROT_WRITE }, { 0x10, PROT_EXEC },
+    { 0x20, PROT_READ | PROT_EXEC }, { 0x40, PROT_READ | PROT_WRITE | PROT_EXEC } };
+
+/* kernel32: every page holding a byte of the range gets the new protection; the old one, that of
+ * the first page, is read from /proc/self/maps. */
+int VirtualProtect(void *address, size_t size, uint32_t newProtect, uint32_t *oldProtect)
+{
+    unsigned long page = (unsigned long)sysconf(_SC_PAGESIZE), first = (unsigned long)address & ~(page - 1);
+    unsigned long start, end;
+    char line[512], rights[5];
+    int i, old = -1, prot = -1;
+    FILE *maps = fopen("/proc/self/maps", "r");
+    while (maps && fgets(line, sizeof line, maps))
+        if (sscanf(line, "%lx-%lx %4s", &start, &end, rights) == 3 && first >= start && first < end)
+            old = (rights[0] == 'r' ? PROT_READ : 0) | (rights[1] == 'w' ? PROT_WRITE : 0) | (rights[2] == 'x' ? PROT_EXEC : 0);
+    if (maps)
+        fclose(maps);
+    for (i = 0; i < 6; i++) {
+        if (protections[i].windows == newProtect)
+            prot = protections[i].prot;
+        if (protections[i].prot == old)
+            *oldProtect = protections[i].windows;
+    }
+    if (prot < 0 || mprotect((void *)first, (unsigned long)address + size - first, prot) != 0)
+        return 0;
+    return 1;
 }
 
 /* winmm: Linux timers need no period to be raised; TIMERR_NOERROR. */
