@@ -124,11 +124,10 @@ namespace NorveRo
 					functionDelegate= new fooDelegateEightParam(fooEightParam);
 					break;
 			}
-			Type objType = (typeof(System.Delegate));
 			System.Reflection.FieldInfo methodPtrInfo;
 			// This reads the private _methodPtr field of System.Delegate by reflection, so it
 			// depends on the internal layout of the .NET Framework delegate.
-			methodPtrInfo = objType.GetField("_methodPtr",
+			methodPtrInfo = typeof(System.Delegate).GetField("_methodPtr",
 			BindingFlags.NonPublic|BindingFlags.Instance);		
 			// The code bytes are copied to unmanaged memory, marked executable (PAGE_EXECUTE_READWRITE)
 			// for data execution prevention, and the delegate's method pointer is set to that block.
