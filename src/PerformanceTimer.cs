@@ -237,7 +237,7 @@ namespace NorveRo
 			{
 				// The result is in seconds, unlike Lapse. For example, 20,000,000 ticks at
 				// 10,000,000 Hz gives 2.0.
-				return (double)(stopTime - startTime) / (double)freq;
+				return (double)(stopTime - startTime) / freq;
 			}
 		}
 	}

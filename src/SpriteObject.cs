@@ -195,8 +195,8 @@ namespace NorveRo
 		{
 			// These are the same cell-size rules as the Bitmap constructor, applied to the width
 			// and height of the locked data.
-			float spriteWidthFloat = (float)internalImageData.Width / (float)FrameCount;
-			float spriteHeightFloat = (float)internalImageData.Height / (float)FrameSetCount;
+			float spriteWidthFloat = (float)internalImageData.Width / FrameCount;
+			float spriteHeightFloat = (float)internalImageData.Height / FrameSetCount;
 			spriteHeight = (int)spriteHeightFloat;
 			spriteWidth = (int)spriteWidthFloat;
 			if((spriteWidthFloat != spriteWidth)||(spriteHeightFloat != spriteHeight))

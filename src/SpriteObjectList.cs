@@ -57,10 +57,10 @@ namespace NorveRo
             // tamaño válido. Si la imagen es de 32x32 pixeles, no podemos
             // tener un sprite de 3x5 cuadros (no da un número entero de
             // pixeles por cuadro).
-            float newW = (float)SourceImage.Width / (float)FrameCount;
+            float newW = (float)SourceImage.Width / FrameCount;
             // A zero FrameCount or FrameSetCount yields infinity or NaN here instead of throwing,
             // so the check below does not catch it.
-            float newH = (float)SourceImage.Height / (float)FrameSetCount;
+            float newH = (float)SourceImage.Height / FrameSetCount;
             // Truncation toward zero; any fractional part left over makes the comparison below
             // fail.
             int iH = (int)newH;
