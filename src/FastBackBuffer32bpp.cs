@@ -421,9 +421,9 @@ namespace NorveRo
       {
         // Pixel addresses are built as 32-bit ints. There are 4 bytes per pixel, and a row starts
         // every Stride bytes.
-        int src=((int)bufferBmpData.Scan0)+target.X*4+(target.Y+loop)*bufferBmpData.Stride;
+        int dest=((int)bufferBmpData.Scan0)+target.X*4+(target.Y+loop)*bufferBmpData.Stride;
         int width=target.Width*4;
-        fastClear.InvokeFunctionThreeParameter(width, src, backColor);
+        fastClear.InvokeFunctionThreeParameter(width, dest, backColor);
       }
       // Each write adds its area to updatedRegion, so the next BufferToGraphics or BufferToControl
       // call repaints only those parts.
@@ -446,8 +446,8 @@ namespace NorveRo
         return false;
       }
       Rectangle destRec=new Rectangle(srcX, srcY, width, height);
-      Rectangle bdsrcRec=new Rectangle(0, 0, bddest.Width, bddest.Height);
-      destRec.Intersect(bdsrcRec);
+      Rectangle bddestRec=new Rectangle(0, 0, bddest.Width, bddest.Height);
+      destRec.Intersect(bddestRec);
       if( (destRec.Height<1) || (destRec.Width<1) )
       {
         return false;
@@ -582,7 +582,7 @@ namespace NorveRo
       }
       // Invisible or empty entries are not drawn, but their invalidated rectangles are still
       // cleared. The list result is true even if individual copies fail.
-      foreach(ImageObject s in source.spriteList.Values)
+      foreach(ImageObject s in source.imageList.Values)
       {
         if( (s.visible) && (s.rectangleToClear.Height>0) && (s.rectangleToClear.Width>0) )
         {

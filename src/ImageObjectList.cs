@@ -21,7 +21,7 @@ namespace NorveRo
         /// Keys are case-sensitive and unique; adding an existing key throws, while the indexer
         /// setter replaces the existing entry.
         /// </summary>
-        internal Dictionary<string, ImageObject> spriteList = new Dictionary<string, ImageObject>();
+        internal Dictionary<string, ImageObject> imageList = new Dictionary<string, ImageObject>();
         /// <summary>
         /// True from construction until the first lock succeeds, and again while a Graphics object
         /// is open on the image.
@@ -38,13 +38,13 @@ namespace NorveRo
 
         public ImageObject this[string Key]
         {
-            get { return spriteList[Key]; }
-            set { spriteList[Key] = value; }
+            get { return imageList[Key]; }
+            set { imageList[Key] = value; }
         }
         
         public int ItemCount
         {
-            get { return spriteList.Count; }
+            get { return imageList.Count; }
         }
 
         // Constructor.
@@ -94,7 +94,7 @@ namespace NorveRo
             newItem = new ImageObject(internalImageData, X, Y, UseKeyColor, KeyColor);
 
             // Agregarlo a la lista de objetos.
-            spriteList.Add(ItemKey, newItem);
+            imageList.Add(ItemKey, newItem);
         }
         /// <summary>
         /// Removing a key that is not present does nothing and throws nothing.
@@ -102,7 +102,7 @@ namespace NorveRo
         public void RemoveItem(string ItemKey)
         {
             // Removemos el objeto pedido de la lista.
-            spriteList.Remove(ItemKey);
+            imageList.Remove(ItemKey);
         }
 
         /// <summary>
