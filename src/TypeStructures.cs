@@ -1,7 +1,6 @@
 using System;
 
 namespace NorveRo {
-    using System;
     using System.Runtime.InteropServices;
 
     /// <summary>
@@ -36,10 +35,10 @@ namespace NorveRo {
     }
 
     /// <summary>
-    /// A delegate for a mouse event fired by a [GSurface] component.
+    /// A delegate for a mouse event fired by a ClickableImageObject or ClickableSpriteObject.
     /// </summary>
     /// <param name="sender">The source of the event.</param>
     /// <param name="e">A System.Windows.Forms.MouseEventArgs that contains the event data.</param>
-    /// <param name="Locked">Whether the surface is locked or not.</param>
+    /// <param name="Locked">True when the object's pixels could not be read (open for drawing or disposed), so the pixel was not tested.</param>
     public delegate void GMouseEvent(object sender, System.Windows.Forms.MouseEventArgs e, bool Locked);
 }
