@@ -76,7 +76,7 @@ int VirtualProtect(void *address, size_t size, uint32_t newProtect, uint32_t *ol
             old = (rights[0] == 'r' ? PROT_READ : 0) | (rights[1] == 'w' ? PROT_WRITE : 0) | (rights[2] == 'x' ? PROT_EXEC : 0);
     if (maps)
         fclose(maps);
-    for (i = 0; i < 6; i++) {
+    for (i = 0; i < (int)(sizeof protections / sizeof protections[0]); i++) {
         if (protections[i].windows == newProtect)
             prot = protections[i].prot;
         if (protections[i].prot == old)
